@@ -16,7 +16,7 @@ using System.Threading;
 
 static class Config
 {
-    public const string Site = "https://patch.example";
+    public static readonly string Site = Environment.GetEnvironmentVariable("PATCH_SITE") ?? "https://patch.example";
 }
 
 class Remote
@@ -134,7 +134,7 @@ class Patcher
         if (Sha(part) != m.ZipSha) { File.Delete(part); throw new Exception("下載的檔案不完整，請再試一次。"); }
 
         Say("正在安裝…");       // Installing
-        string root = Path.GetFullPath(Root) + Path.DirectorySeparatorChar;
+        string root = Path.GetFullPath(Root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         using (ZipArchive zip = ZipFile.OpenRead(part))
         {
             int done = 0, all = zip.Entries.Count;
@@ -264,9 +264,10 @@ class Patcher
         // update.
         Restarting = true;
 
-        // the new exe gets the same arguments as this one
+        // the new exe gets the same arguments and working folder as this one, so a relative folder
+        // names the same place
         Process.Start(new ProcessStartInfo(Self, string.Join(" ", Environment.GetCommandLineArgs().Skip(1).Select(a => "\"" + a + "\"")))
-                                { WorkingDirectory = Root });
+                                { WorkingDirectory = Environment.CurrentDirectory });
     }
 
     public void Run()

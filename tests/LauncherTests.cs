@@ -4,14 +4,18 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Threading;
 using Xunit;
 
 // one display and fixed window coordinates: the tests take turns
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /* Each test runs the built programs as a user does, `mono Launcher.exe ...`, on the display
-   that the test command's xvfb-run gives. */
+   that the test command's xvfb-run gives, against the patch server stand-in on a free port. */
 public class LauncherTests : IDisposable
 {
     static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
@@ -35,6 +39,70 @@ public class LauncherTests : IDisposable
         Process p = Process.Start(i);
         started.Add(p);
         return p;
+    }
+
+    static string FreeSite()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return "http://127.0.0.1:" + port;
+    }
+
+    string Serve(string release, string site = null, string launcher = null)
+    {
+        site = site ?? FreeSite();
+        Process p = Mono(Path.Combine(Bin, "PatchServer.exe"), "\"" + release + "\" " + site.Split(':').Last() + (launcher != null ? " \"" + launcher + "\"" : ""));
+        p.StandardOutput.ReadLine();   // "serving ...", once it listens
+        return site;
+    }
+
+    string Release()
+    {
+        string r = Directory.CreateDirectory(Path.Combine(temp, "release", "data")).Parent.FullName;
+        File.WriteAllText(Path.Combine(r, "client.bin.exe"), "game");
+        File.WriteAllText(Path.Combine(r, "data", "a.txt"), "first");
+        File.WriteAllText(Path.Combine(r, "b.txt"), "second");
+        return r;
+    }
+
+    /* changes a file, adds one and removes one */
+    static void Change(string release)
+    {
+        File.WriteAllText(Path.Combine(release, "b.txt"), "second, changed");
+        File.WriteAllText(Path.Combine(release, "data", "c.txt"), "third");
+        File.Delete(Path.Combine(release, "data", "a.txt"));
+    }
+
+    string Launcher(string folder)
+    {
+        string exe = Path.Combine(Directory.CreateDirectory(folder).FullName, "Launcher.exe");
+        File.Copy(Path.Combine(Bin, "Launcher.exe"), exe);
+        return exe;
+    }
+
+    string Auto(string exe, string folder, string site, int code)
+    {
+        Process p = Mono(exe, "--auto \"" + folder + "\"", site);
+        string said = p.StandardOutput.ReadToEnd();
+        Assert.True(p.WaitForExit(60000));
+        Assert.True(code == p.ExitCode, said);
+        return said;
+    }
+
+    static string Sha(byte[] data)
+    {
+        using (var sha = SHA256.Create()) return string.Concat(sha.ComputeHash(data).Select(b => b.ToString("x2")));
+    }
+
+    /* the folder holds the release's files and a filelist.txt of exactly them */
+    static void Same(string release, string folder)
+    {
+        var names = Directory.GetFiles(release, "*", SearchOption.AllDirectories).Select(f => f.Substring(release.Length + 1)).OrderBy(n => n);
+        Assert.Equal(names.Select(n => { byte[] b = File.ReadAllBytes(Path.Combine(release, n)); return "file\t" + b.Length + "\t" + Sha(b) + "\t" + n; }),
+                     File.ReadAllLines(Path.Combine(folder, "filelist.txt")).OrderBy(l => l.Split('\t')[3]));
+        foreach (string n in names) Assert.Equal(File.ReadAllBytes(Path.Combine(release, n)), File.ReadAllBytes(Path.Combine(folder, n)));
     }
 
     static List<int> Running(string text)
@@ -63,5 +131,46 @@ public class LauncherTests : IDisposable
                 using (var n = new Bitmap(art.GetManifestResourceStream("patchicon0" + (i + 1) + "_n.png")))
                     Assert.Equal(n.GetPixel(5, 5).ToArgb(), drawn.GetPixel(new[] { 314, 411, 513, 614 }[i] + 5, 315 + 5).ToArgb());
         }
+    }
+
+    [Fact]
+    public void AutoInstallsAFreshFolderThenUpdatesIt()
+    {
+        string release = Release(), game = Path.Combine(temp, "game"), site = Serve(release);
+
+        // a trailing separator names the same folder
+        Assert.Contains("正在安裝…", Auto(Path.Combine(Bin, "Launcher.exe"), game + Path.DirectorySeparatorChar, site, 0));
+        Same(release, game);
+        Assert.False(File.Exists(Path.Combine(game, "client.zip.part")));
+
+        Change(release);
+        Assert.Contains("正在更新 2 / 2", Auto(Path.Combine(Bin, "Launcher.exe"), game, site, 0));
+        Same(release, game);
+        Assert.False(File.Exists(Path.Combine(game, "data", "a.txt")));
+    }
+
+    [Fact]
+    public void AutoReplacesTheLauncherAndRestartsItWithTheSameArguments()
+    {
+        string exe = Launcher(Path.Combine(temp, "launcher")), offered = Path.Combine(temp, "offered.exe");
+        File.Copy(exe, offered);
+        File.AppendAllText(offered, "another build");
+        string release = Release(), site = Serve(release, null, offered);
+
+        // the restarted launcher writes to the same output, so this reads until it is done too
+        string said = Auto(exe, "game", site, 0);
+        Assert.Contains("正在更新登入器…", said);
+        Assert.Equal(File.ReadAllBytes(offered), File.ReadAllBytes(exe));
+        Assert.False(File.Exists(exe + ".old"));          // the new launcher's start deleted it
+        Same(release, Path.Combine(temp, "game"));          // "game" in the same working folder
+    }
+
+    [Fact]
+    public void AutoWithoutAServerSaysWhyAndExits1()
+    {
+        string said = Auto(Path.Combine(Bin, "Launcher.exe"), Path.Combine(temp, "game"), FreeSite(), 1);
+        Assert.Contains("正在檢查更新…", said);
+        Assert.Contains("Error", said);
+        Assert.False(File.Exists(Path.Combine(temp, "game", "filelist.txt")));
     }
 }
