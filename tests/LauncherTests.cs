@@ -61,7 +61,7 @@ public class LauncherTests : IDisposable
     string Release()
     {
         string r = Directory.CreateDirectory(Path.Combine(temp, "release", "data")).Parent.FullName;
-        File.WriteAllText(Path.Combine(r, "client.bin.exe"), "game");
+        File.Copy(Path.Combine(Bin, "client.bin.exe"), Path.Combine(r, "client.bin.exe"));
         File.WriteAllText(Path.Combine(r, "data", "a.txt"), "first");
         File.WriteAllText(Path.Combine(r, "b.txt"), "second");
         return r;
@@ -103,6 +103,22 @@ public class LauncherTests : IDisposable
         Assert.Equal(names.Select(n => { byte[] b = File.ReadAllBytes(Path.Combine(release, n)); return "file\t" + b.Length + "\t" + Sha(b) + "\t" + n; }),
                      File.ReadAllLines(Path.Combine(folder, "filelist.txt")).OrderBy(l => l.Split('\t')[3]));
         foreach (string n in names) Assert.Equal(File.ReadAllBytes(Path.Combine(release, n)), File.ReadAllBytes(Path.Combine(folder, n)));
+    }
+
+    /* presses a button of the one window on the display, at window coordinates */
+    static void Press(int x, int y)
+    {
+        var find = Process.Start(new ProcessStartInfo("xdotool", "search --sync --onlyvisible --name .") { UseShellExecute = false, RedirectStandardOutput = true });
+        string id = find.StandardOutput.ReadLine();
+        find.WaitForExit();
+        Thread.Sleep(1000);   // painted and taking input
+        Process.Start("xdotool", "mousemove --window " + id + " " + (x + 10) + " " + (y + 10) + " click 1").WaitForExit();
+    }
+
+    static void Until(Func<bool> done)
+    {
+        for (int i = 0; i < 150 && !done(); i++) Thread.Sleep(200);
+        Assert.True(done());
     }
 
     static List<int> Running(string text)
@@ -172,5 +188,47 @@ public class LauncherTests : IDisposable
         Assert.Contains("正在檢查更新…", said);
         Assert.Contains("Error", said);
         Assert.False(File.Exists(Path.Combine(temp, "game", "filelist.txt")));
+    }
+
+    [Fact]
+    public void StartUpdatesTheGameStartsItAndCloses()
+    {
+        string release = Release(), game = Path.Combine(temp, "game"), exe = Launcher(game), site = FreeSite();
+        Auto(exe, game, Serve(release), 0);
+        Change(release);
+
+        // no server at the first press: the window stays and Start can be pressed again
+        Process win = Mono(exe, "", site);
+        Press(513, 315);
+        Thread.Sleep(3000);
+        Assert.False(win.HasExited);
+
+        Serve(release, site);
+        Press(513, 315);
+        Assert.True(win.WaitForExit(60000));
+        Same(release, game);
+        Until(() => File.Exists(Path.Combine(game, "started.txt")));
+    }
+
+    [Fact]
+    public void StartedElsewhereStartsTheRememberedCopy()
+    {
+        string game = Path.Combine(temp, "game"), installed = Launcher(game);
+        File.WriteAllText(Path.Combine(game, "client.bin.exe"), "");
+        File.WriteAllText(Path.Combine(game, "filelist.txt"), "");
+        // Win's own place for install.txt, moved from this user's LocalApplicationData to temp/data
+        string remember = (string)Assembly.LoadFrom(Path.Combine(Bin, "Launcher.exe")).GetType("Win")
+            .GetProperty("RememberFile", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        remember = Path.Combine(temp, "data", remember.Substring(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData).Length + 1));
+        Directory.CreateDirectory(Path.GetDirectoryName(remember));
+        File.WriteAllText(remember, installed);
+
+        Process p = Mono(Launcher(Path.Combine(temp, "elsewhere")), "");
+        Assert.True(p.WaitForExit(60000));
+        Assert.Equal(0, p.ExitCode);
+        Until(() => Running(installed).Any());
+
+        Press(614, 315);   // quit closes the copy's window
+        Until(() => !Running(installed).Any());
     }
 }
