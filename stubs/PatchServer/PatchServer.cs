@@ -77,7 +77,8 @@ static class PatchServer
         else if (path == "/patch/manifest.txt")
         {
             byte[] zip = Zip(files);
-            string text = "version\t" + Sha(zip).Substring(0, 12) + "\nzip\tclient.zip\t" + zip.Length + "\t" + Sha(zip) + "\n";
+            string sha = Sha(zip);
+            string text = "version\t" + sha.Substring(0, 12) + "\nzip\tclient.zip\t" + zip.Length + "\t" + sha + "\n";
             if (self != null) text += "launcher\t" + self.Length + "\t" + Sha(self) + "\n";
             body = Encoding.UTF8.GetBytes(text + Lines(files));
         }
