@@ -151,6 +151,7 @@ class Patcher
                 // extract.
                 if (name == "") continue;
                 Directory.CreateDirectory(Path.GetDirectoryName(to));
+                if (e.Name == "") continue;   // a folder's own entry: the folder is made above
                 e.ExtractToFile(to, true);
                 Bars(1.0 * ++done / all, 0.8 + 0.2 * done / all);
             }
