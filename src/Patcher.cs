@@ -109,9 +109,10 @@ class Patcher
                 }
                 return;
             }
-            catch (WebException)
+            catch (Exception x) when (x is WebException || x is IOException)
             {
-                // Five tries in all, two seconds apart; the fifth WebException reaches the caller.
+                // A dropped or stalled transfer can fail as either. Five tries in all, two seconds
+                // apart; the fifth failure reaches the caller.
                 if (tries >= 4) throw;
                 Thread.Sleep(2000);
                 // After a failure the file on disk is the truth, so the next try asks for the
