@@ -267,8 +267,9 @@ class Patcher
         Restarting = true;
 
         // the new exe gets the same arguments and working folder as this one, so a relative folder
-        // names the same place
-        Process.Start(new ProcessStartInfo(Self, string.Join(" ", Environment.GetCommandLineArgs().Skip(1).Select(a => "\"" + a + "\"")))
+        // names the same place; trailing backslashes are doubled so that one before the closing
+        // quote does not escape it, as in "D:\"
+        Process.Start(new ProcessStartInfo(Self, string.Join(" ", Environment.GetCommandLineArgs().Skip(1).Select(a => "\"" + a + a.Substring(a.TrimEnd('\\').Length) + "\"")))
                                 { WorkingDirectory = Environment.CurrentDirectory });
     }
 

@@ -173,12 +173,13 @@ public class LauncherTests : IDisposable
         File.AppendAllText(offered, "another build");
         string release = Release(), site = Serve(release, null, offered);
 
-        // the restarted launcher writes to the same output, so this reads until it is done too
-        string said = Auto(exe, "game", site, 0);
+        // the restarted launcher writes to the same output, so this reads until it is done too;
+        // the folder's trailing backslash, as in D:\ on Windows, must survive the restart's quoting
+        string said = Auto(exe, "game\\\\", site, 0);   // game\ once this command line is read
         Assert.Contains("正在更新登入器…", said);
         Assert.Equal(File.ReadAllBytes(offered), File.ReadAllBytes(exe));
         Assert.False(File.Exists(exe + ".old"));          // the new launcher's start deleted it
-        Same(release, Path.Combine(temp, "game"));          // "game" in the same working folder
+        Same(release, Path.Combine(temp, "game\\"));        // game\ in the same working folder
     }
 
     [Fact]
