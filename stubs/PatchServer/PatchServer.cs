@@ -53,19 +53,20 @@ static class PatchServer
     }
 
     /* the release under one top folder, with its filelist.txt and, as zip tools write them, an
-       entry for each file's folder; fixed entry times keep the bytes the same from the manifest to the
-       download */
+       entry for each file's folder; fixed entry times keep the bytes the same from the manifest
+       to the download */
     static byte[] Zip(SortedDictionary<string, byte[]> files)
     {
         var mem = new MemoryStream();
+        var time = new DateTimeOffset(2000, 1, 1, 0, 0, 0, TimeSpan.Zero);
         using (var zip = new ZipArchive(mem, ZipArchiveMode.Create, true))
         {
             foreach (string folder in new[] { "" }.Concat(files.Keys.Where(k => k.Contains('/')).Select(k => k.Substring(0, k.LastIndexOf('/') + 1))).Distinct())
-                zip.CreateEntry("game/" + folder).LastWriteTime = new DateTimeOffset(2000, 1, 1, 0, 0, 0, TimeSpan.Zero);
+                zip.CreateEntry("game/" + folder).LastWriteTime = time;
             foreach (var f in files.Concat(new[] { new KeyValuePair<string, byte[]>("filelist.txt", Encoding.UTF8.GetBytes(Lines(files))) }))
             {
                 ZipArchiveEntry e = zip.CreateEntry("game/" + f.Key);
-                e.LastWriteTime = new DateTimeOffset(2000, 1, 1, 0, 0, 0, TimeSpan.Zero);
+                e.LastWriteTime = time;
                 using (Stream s = e.Open()) s.Write(f.Value, 0, f.Value.Length);
             }
         }
