@@ -48,7 +48,7 @@ class Win : Form
 
     Button2 over, down;
     string status = "按「開始遊戲」";   // Press Start to begin
-    double bar1, bar2;
+    double fileBar, installBar;
     bool busy;
     Point drag;
 
@@ -68,7 +68,7 @@ class Win : Form
         // Say and Bars are called from the worker thread, so every change to the fields goes
         // through Ui.
         patcher.Say = s => Ui(() => status = s);
-        patcher.Bars = (a, b) => Ui(() => { bar1 = a; bar2 = b; });
+        patcher.Bars = (a, b) => Ui(() => { fileBar = a; installBar = b; });
 
         Add(314, 315, "patchicon01", () => Process.Start(Config.Site + "/"));               // web site
         Add(411, 315, "patchicon02", () => Process.Start(Config.Site + "/register"));        // account registration
@@ -253,8 +253,8 @@ class Win : Form
 
         using (var bar = new SolidBrush(Color.FromArgb(0xD6, 0x3C, 0x1E)))
         {
-            g.FillRectangle(bar, 323, 359, (int)(355 * bar1), 5);   // this file
-            g.FillRectangle(bar, 323, 395, (int)(355 * bar2), 5);   // whole install
+            g.FillRectangle(bar, 323, 359, (int)(355 * fileBar), 5);   // this file
+            g.FillRectangle(bar, 323, 395, (int)(355 * installBar), 5);   // whole install
         }
     }
 
