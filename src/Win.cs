@@ -26,7 +26,7 @@ class Win : Form
     class Button2
     {
         public Rectangle Box;
-        public Image N, Over, Down;
+        public Image Normal, Over, Down;
         public Action Click;
     }
 
@@ -36,7 +36,7 @@ class Win : Form
         buttons.Add(new Button2
         {
             Box = new Rectangle(x, y, n.Width, n.Height),
-            N = n, Over = Art(icon + "_d.png"), Down = Art(icon + "_h.png"),
+            Normal = n, Over = Art(icon + "_d.png"), Down = Art(icon + "_h.png"),
             Click = click
         });
     }
@@ -246,7 +246,7 @@ class Win : Form
 
         // _n normal, _d highlighted, _h pressed
         foreach (Button2 b in buttons)
-            g.DrawImage(ReferenceEquals(b, down) ? b.Down : ReferenceEquals(b, over) ? b.Over : b.N, b.Box);
+            g.DrawImage(ReferenceEquals(b, down) ? b.Down : ReferenceEquals(b, over) ? b.Over : b.Normal, b.Box);
 
         using (var brush = new SolidBrush(Color.FromArgb(0x3C, 0x19, 0x0A)))
             g.DrawString(status, font, brush, new RectangleF(330, 120, 360, 170));
